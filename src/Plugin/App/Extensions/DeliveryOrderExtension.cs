@@ -62,7 +62,7 @@ namespace Plugin.App.Extensions
                 }
                 if (item is IOrderCompoundItem compoudItem)
                 {
-                    products.Add(new Product(compoudItem.PrimaryComponent.Product.Name, compoudItem.Amount.ToInt(CultureInfo.CurrentCulture), compoudItem.PrimaryComponent.ToLong(CultureInfo.CurrentCulture))
+                    products.Add(new Product(compoudItem.PrimaryComponent.Product.Name, compoudItem.Amount.ToInt(CultureInfo.CurrentCulture), compoudItem.Cost.ToLong(CultureInfo.CurrentCulture))
                     {
                         ExternalId = compoudItem.PrimaryComponent.Product.Id.ToString()
                     });

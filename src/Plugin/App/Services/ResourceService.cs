@@ -1,7 +1,5 @@
 using Plugin.Sdk.Extensions;
-using Plugin.Sdk.Wpf.Attributes;
 using Plugin.Sdk.Wpf.Interfaces;
-using Plugin.Sdk.Wpf.ViewModels;
 
 namespace Plugin.App.Services
 {

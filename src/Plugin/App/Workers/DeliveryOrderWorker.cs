@@ -27,8 +27,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors.Stubs;
-using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Serilog;
 using PaymentMethod = Client.MasterDelivery.Enums.PaymentMethod;
 using PluginContext = Plugin.Sdk.Wpf.PluginContext;

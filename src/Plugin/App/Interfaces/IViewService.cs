@@ -1,0 +1,9 @@
+using Resto.Front.Api.UI;
+
+namespace Plugin.App.Interfaces
+{
+    public interface IViewService
+    {
+        void ShowMasterDeliveryConfiguration(IViewManager viewManager);
+    }
+}
