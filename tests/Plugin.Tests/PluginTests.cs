@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Client.MasterDelivery.Enums;
 using Client.MasterDelivery.Models.Courier;
@@ -53,7 +54,8 @@ namespace Plugin.Tests
         [Fact]
         public void NewOrders_GoToMasterDeliveryConvertedFromListedSourcesOnly()
         {
-            var order = Add();
+            var (other, order) = (Task.Run(() => Add()), Add());
+            Assert.NotNull(Sent(other.Result));
             var (request, delivery) = (Sent(order).Request, Sent(order).Request.Delivery);
             Assert.Equal(new[] { "Пицца 2 900", "Сок 1 150", "Сет 3 1200" }, request.Products.Select(p => $"{p.Name} {p.Count} {p.Price}"));
             Assert.Equal(order.Compounds[0].PrimaryComponent.Product.Id.ToString(), request.Products.Last().ExternalId);

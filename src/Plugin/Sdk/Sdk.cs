@@ -53,14 +53,12 @@ namespace Plugin.Sdk.Services
     {
         private readonly IPluginIntegrationService _integrationService;
         private readonly IAppCache _appCache;
-        private readonly ILogger _logger;
         private readonly Subject<T> _changed = new Subject<T>();
 
         protected BaseConfigurationService(IPluginIntegrationService integrationService, IAppCache appCache, ILogger logger)
         {
             _integrationService = integrationService;
             _appCache = appCache;
-            _logger = logger;
         }
 
         public IObservable<T> Changed => _changed;
@@ -77,7 +75,6 @@ namespace Plugin.Sdk.Services
                 new XmlSerializer(typeof(T)).Serialize(stream, config);
             }
             _appCache.Add(GetPath(ConfigFileName), config);
-            _logger?.Information("Настройки сохранены в {0}", GetPath(ConfigFileName));
             _changed.OnNext(config);
         }
 

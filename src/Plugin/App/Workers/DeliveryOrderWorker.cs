@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -42,7 +43,7 @@ namespace Plugin.App.Workers
         private readonly IAppCache _cache;
         private readonly CompositeDisposable _disposable = new CompositeDisposable();
         private readonly ObservableCollection<MasterDeliveryOrder> _masterDeliveryOrders = new ObservableCollection<MasterDeliveryOrder>();
-        private readonly ObservableCollection<Guid> _deletedOrders = new ObservableCollection<Guid>();
+        private readonly ConcurrentBag<Guid> _deletedOrders = new ConcurrentBag<Guid>();
         private delegate void StatusOrderHandler(MasterDeliveryOrder orderInfo, IDeliveryOrder order);
         
         private readonly Dictionary<StatusOrder, StatusOrderHandler> _statusOrderHandlers;
@@ -86,7 +87,7 @@ namespace Plugin.App.Workers
             };
             notificationService.DeliveryOrderChanged
                 .Where(q => q.EventType == EntityEventType.Insert)
-                .Throttle(TimeSpan.FromSeconds(30), Scheduler.CurrentThread)
+                .Delay(TimeSpan.FromSeconds(30), Scheduler.CurrentThread)
                 .Subscribe(CreateDeliveryOrder)
                 .DisposeWith(_disposable);
 
