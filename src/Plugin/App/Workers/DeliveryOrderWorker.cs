@@ -27,7 +27,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Editors.Stubs;
 using Serilog;
 using PaymentMethod = Client.MasterDelivery.Enums.PaymentMethod;
 using PluginContext = Plugin.Sdk.Wpf.PluginContext;
@@ -174,8 +173,8 @@ namespace Plugin.App.Workers
             if (order.DeliveryStatus == DeliveryStatus.WaitingForDelivery)
             {
                 var editSession = _operationService.CreateEditSession();
-                editSession.SetDeliveryDelivered(order as IDeliveryOrderStub);
-                editSession.ChangeDeliveryActualDeliverTime(DateTime.Now, (IDeliveryOrderStub)order);
+                editSession.SetDeliveryDelivered(order);
+                editSession.ChangeDeliveryActualDeliverTime(DateTime.Now, order);
                 _operationService.SubmitChanges(_credentials, editSession);
                 _logger?.Information("Заказ {0} был доставлен", order.Number);
             }
@@ -251,8 +250,8 @@ namespace Plugin.App.Workers
                                 throw new ArgumentNullException("confirmOrder",
                                     $"не удалось найти заказ {orderId}");
                     var editSession = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-                    editSession.ChangeDeliveryComment(comment, order as IDeliveryOrderStub);
-                    editSession.ChangeDeliveryConfirmTime(DateTime.Now, order as IDeliveryOrderStub);
+                    editSession.ChangeDeliveryComment(comment, order);
+                    editSession.ChangeDeliveryConfirmTime(DateTime.Now, order);
                     Resto.Front.Api.PluginContext.Operations.SubmitChanges(_credentials, editSession);
                     Resto.Front.Api.PluginContext.Operations.PrintOrderItems(_credentials, order, order.GetOrderCookingItems());
                     _logger?.Information($"Заказ {order.Number} был передан на кухню");
