@@ -60,11 +60,11 @@ namespace Plugin.App.Extensions
                         ExternalId = productItem.Product.Id.ToString()
                     });
                 }
-                if (item is IOrderCompoundItem compoudItem)
+                if (item is IOrderCompoundItem compoundItem)
                 {
-                    products.Add(new Product(compoudItem.PrimaryComponent.Product.Name, compoudItem.Amount.ToInt(CultureInfo.CurrentCulture), compoudItem.Cost.ToLong(CultureInfo.CurrentCulture))
+                    products.Add(new Product(compoundItem.PrimaryComponent.Product.Name, compoundItem.Amount.ToInt(CultureInfo.CurrentCulture), compoundItem.Cost.ToLong(CultureInfo.CurrentCulture))
                     {
-                        ExternalId = compoudItem.PrimaryComponent.Product.Id.ToString()
+                        ExternalId = compoundItem.PrimaryComponent.Product.Id.ToString()
                     });
                 }
             }
@@ -105,7 +105,7 @@ namespace Plugin.App.Extensions
 
             var kind = order.Payments.FirstOrDefault()?.Type.Kind ?? PaymentTypeKind.Regular;
             delivery.PaymentMethod =
-                PaymentMethods.TryGetValue(kind, out var op) ? op : PaymentMethod.None;
+                PaymentMethods.TryGetValue(kind, out var paymentMethod) ? paymentMethod : PaymentMethod.None;
             
             return delivery;
         }

@@ -47,7 +47,7 @@ namespace Plugin.App.Workers
         
         private readonly Dictionary<StatusOrder, StatusOrderHandler> _statusOrderHandlers;
         private IMasterDeliveryClient _client;
-        private List<string> _deliverySource = new();
+        private List<string> _deliverySources = new();
 
         public DeliveryOrderWorker(
             ILogger logger,
@@ -70,10 +70,10 @@ namespace Plugin.App.Workers
             {
                 _client = PluginContext.Container.Resolve<IMasterDeliveryClient>(new NamedParameter("configuration",
                     conf));
-                _deliverySource = conf.DeliverySources;
+                _deliverySources = conf.DeliverySources;
             }).DisposeWith(_disposable);
 
-            _deliverySource = configurationService.Get().DeliverySources;
+            _deliverySources = configurationService.Get().DeliverySources;
             
             _statusOrderHandlers = new Dictionary<StatusOrder, StatusOrderHandler>
             {
@@ -273,13 +273,13 @@ namespace Plugin.App.Workers
                 order = _operationService.GetDeliveryOrderById(args.Entity.Id) ??
                         throw new ArgumentNullException(nameof(order),
                             $"Не удалось получить заказ доставки с ID {args.Entity.Id}");
-                if (_deliverySource != null && _deliverySource.Any() && !_deliverySource.Contains(order.OriginName)) return;
-                var question = order.ToMDOrder();
-                question.PlaceId = _client.GetPlaceId(_operationService.GetDepartmentId()) ??
-                                   throw new ArgumentNullException(nameof(question.PlaceId),
-                                       "Не удалось получить ID ресторана в Master Delivery");
+                if (_deliverySources != null && _deliverySources.Any() && !_deliverySources.Contains(order.OriginName)) return;
+                var request = order.ToMDOrder();
+                request.PlaceId = _client.GetPlaceId(_operationService.GetDepartmentId()) ??
+                                  throw new ArgumentNullException(nameof(request.PlaceId),
+                                      "Не удалось получить ID ресторана в Master Delivery");
 
-                var newOrderId = _client.CreateOrder(question) ??
+                var newOrderId = _client.CreateOrder(request) ??
                                  throw new ArgumentNullException("newOrderId",
                                      "Не удалось получить ID для нового заказа доставки от службы Master Delivery");
                 var masterDeliveryOrder = new MasterDeliveryOrder
